@@ -46,14 +46,14 @@ namespace UI.FlowWebService.Web
                 myReq.Timeout = 10 * 1000;
                 //Setting the values of our POST Data
                 string strParameters = "account=" + account + "&password=" + password + "&processName=" + HttpUtility.UrlEncode(proccessName) + "&formNo=" + formNo + "&summary=" + summary;
-                // ContentLength is counted with Encoding.Default, the same encoding the writer
-                // uses. If the two differ, non-ASCII data makes the declared length disagree with
-                // the bytes sent.
+                // ContentLength is counted with Encoding.Default, the encoding the bytes are written
+                // in. They are written without a preamble: a StreamWriter would add one for a UTF-8
+                // Default (Mono's), beyond the declared length.
                 myReq.ContentLength = System.Text.Encoding.Default.GetByteCount(strParameters);
                 //Opening the Stream to write our POST Data, and writing our POST Data to the stream
-                StreamWriter swRequestWriter = new StreamWriter(myReq.GetRequestStream(), System.Text.Encoding.Default);
-                swRequestWriter.Write(strParameters);
-                swRequestWriter.Close();
+                Stream myRequestStream = myReq.GetRequestStream();
+                myRequestStream.Write(System.Text.Encoding.Default.GetBytes(strParameters), 0, (int)myReq.ContentLength);
+                myRequestStream.Close();
                 HttpWResp = (HttpWebResponse)myReq.GetResponse();
                 StreamReader sr = new StreamReader(HttpWResp.GetResponseStream(), System.Text.Encoding.UTF8);
 
