@@ -33,7 +33,7 @@ namespace UI.FlowWebService.Web
             //'建立一個Web訪問對象
             HttpWebRequest myReq;
             //宣告一個HttpWebResponse響應對象
-            HttpWebResponse HttpWResp;
+            HttpWebResponse HttpWResp = null;
             string strResponse = "";
             string[] sReutrn = new string[2];
 
@@ -45,10 +45,9 @@ namespace UI.FlowWebService.Web
                 myReq.Method = "POST";
                 myReq.Timeout = 10 * 1000;
                 //Setting the values of our POST Data
-                string strParameters = "account=" + account + "&password=" + password + "&processName=" + HttpUtility.UrlEncode(proccessName) + "&formNo=" + formNo + "&summary=" + summary;
-                // ContentLength is counted with Encoding.Default, the encoding the bytes are written
-                // in. They are written without a preamble: a StreamWriter would add one for a UTF-8
-                // Default (Mono's), beyond the declared length.
+                string strParameters = "account=" + HttpUtility.UrlEncode(account) + "&password=" + HttpUtility.UrlEncode(password) + "&processName=" + HttpUtility.UrlEncode(proccessName) + "&formNo=" + HttpUtility.UrlEncode(formNo) + "&summary=" + HttpUtility.UrlEncode(summary);
+                // Written without the preamble a StreamWriter adds for a UTF-8 Default (Mono's),
+                // beyond ContentLength.
                 myReq.ContentLength = System.Text.Encoding.Default.GetByteCount(strParameters);
                 //Opening the Stream to write our POST Data, and writing our POST Data to the stream
                 Stream myRequestStream = myReq.GetRequestStream();
@@ -125,8 +124,6 @@ namespace UI.FlowWebService.Web
                         sReutrn[1] = dt1.Rows[0]["Message"].ToString();
                     }
                 }
-                // This reader is closed only on the success path. When an exception is thrown, the
-                // catch leaves the reader and the response open.
                 sr.Close();
             }
             catch (Exception ex)
@@ -136,6 +133,10 @@ namespace UI.FlowWebService.Web
                 sReutrn[0] = "-1";
                 sReutrn[1] = ex.Message.ToString();
                 Write_Log(account + "(Post)", password, ex.Message.ToString());
+            }
+            finally
+            {
+                HttpWResp?.Close();
             }
             return sReutrn;
         }

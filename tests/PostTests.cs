@@ -33,6 +33,8 @@ namespace Tests
             Assert.Equal("U001(Post)", myLog["Account"]);
             Assert.Equal("********", myLog["Password"]);
             Assert.Contains("<string xmlns=\"http://tempuri.org/\">[{\"Success\":\"true\"", (String)myLog["JsonData"]);
+            // & = + % in a field
+            Assert.Equal("0", myService.Post("U001", "&se=c+r%t", "請修流程", "A114001", "summary")[0]);
         }
 
         [Fact]
@@ -44,27 +46,44 @@ namespace Tests
         [Fact]
         public void Post_ReadsElementRepliesAndTakesOnlyLowercaseTrue()
         {
-            using (HttpListener myListener = new HttpListener())
+            using (Listen("<?xml version=\"1.0\"?><r><PostResult><Success>True</Success><Message>done</Message></PostResult></r>"))
             {
-                myListener.Prefixes.Add("http://127.0.0.1:8081/");
-                myListener.Start();
-                Task.Run(() =>
-                {
-                    HttpListenerContext myContext = myListener.GetContext();
-                    Byte[] myReply = Encoding.UTF8.GetBytes("<?xml version=\"1.0\"?><r><PostResult><Success>True</Success><Message>done</Message></PostResult></r>");
-                    myContext.Response.OutputStream.Write(myReply, 0, myReply.Length);
-                    myContext.Response.Close();
-                });
                 Assert.Equal(new[] { "-1", "done" }, PostTo("http://127.0.0.1:8081"));
             }
         }
 
         [Fact]
-        public void Post_TurnsAnErrorIntoMinusOne()
+        public void Post_TurnsAnErrorIntoMinusOneAndClosesTheReply()
         {
-            String[] myResult = PostTo("http://127.0.0.1:1");
-            Assert.Equal("-1", myResult[0]);
-            Assert.False(String.IsNullOrEmpty(myResult[1]));
+            // A reply left open holds a connection: the third Post would time out.
+            using (Listen("<r><<" + new String('x', 100000)))
+            {
+                for (int i = 0; i < 3; i++)
+                {
+                    String[] myResult = PostTo("http://127.0.0.1:8081");
+                    Assert.Equal("-1", myResult[0]);
+                    Assert.StartsWith("Name cannot", myResult[1]);
+                }
+            }
+        }
+
+        // Answers each request on 127.0.0.1:8081 with reply.
+        private static HttpListener Listen(String reply)
+        {
+            HttpListener myListener = new HttpListener();
+            myListener.Prefixes.Add("http://127.0.0.1:8081/");
+            myListener.Start();
+            Task.Run(() =>
+            {
+                while (true)
+                {
+                    HttpListenerContext myContext = myListener.GetContext();
+                    Byte[] myReply = Encoding.UTF8.GetBytes(reply);
+                    myContext.Response.OutputStream.Write(myReply, 0, myReply.Length);
+                    myContext.Response.Close();
+                }
+            });
+            return myListener;
         }
 
         // Posts with FlowWebServiceUrl set to url in the loaded appSettings (Mono's configuration system), then puts it back.
