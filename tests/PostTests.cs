@@ -73,12 +73,12 @@ namespace Tests
             HttpListener myListener = new HttpListener();
             myListener.Prefixes.Add("http://127.0.0.1:8081/");
             myListener.Start();
+            Byte[] myReply = Encoding.UTF8.GetBytes(reply);
             Task.Run(() =>
             {
                 while (true)
                 {
                     HttpListenerContext myContext = myListener.GetContext();
-                    Byte[] myReply = Encoding.UTF8.GetBytes(reply);
                     myContext.Response.OutputStream.Write(myReply, 0, myReply.Length);
                     myContext.Response.Close();
                 }
