@@ -27,7 +27,7 @@ namespace UI.FlowWebService.Web
         /// <param name="proccessName">流程名稱(新增後，簽核流程會自動送出，須搭配BPMHistoryList檢核)</param>
         /// <param name="formNo">表單編號</param>
         /// <param name="summary">案件摘要</param>        
-        /// <returns>string[] sReutrn[0]:0為成功；-1為失敗；sReutrn[1]:回傳訊息 </returns>
+        /// <returns>string[] sReturn[0]:0為成功；-1為失敗；sReturn[1]:回傳訊息 </returns>
         public String[] Post(String account, String password, String proccessName, String formNo, String summary)
         {
             //'建立一個Web訪問對象
@@ -35,7 +35,7 @@ namespace UI.FlowWebService.Web
             //宣告一個HttpWebResponse響應對象
             HttpWebResponse HttpWResp = null;
             string strResponse = "";
-            string[] sReutrn = new string[2];
+            string[] sReturn = new string[2];
 
             try
             {
@@ -90,16 +90,16 @@ namespace UI.FlowWebService.Web
                                 // or "1" map to -1.
                                 if (Success == "true")
                                 {
-                                    sReutrn[0] = "0";
+                                    sReturn[0] = "0";
                                 }
                                 else
                                 {
-                                    sReutrn[0] = "-1";
+                                    sReturn[0] = "-1";
                                 }
                                 break;
                             case "Message":
                                 String Message = root.ChildNodes[i].InnerText;
-                                sReutrn[1] = Message;
+                                sReturn[1] = Message;
                                 break;
                         }
                     }
@@ -109,36 +109,36 @@ namespace UI.FlowWebService.Web
                     String dt = root.InnerText;
                     // This branch is used when the node has no child elements. Its text must be a
                     // JSON array of objects, for example [{"Success":"true","Message":"ok"}]. Only
-                    // the first row is read, and an empty array leaves both slots of sReutrn null.
+                    // the first row is read, and an empty array leaves both slots of sReturn null.
                     DataTable dt1 = Newtonsoft.Json.JsonConvert.DeserializeObject<DataTable>(dt);
                     if (dt1.Rows.Count > 0)
                     {
                         if (dt1.Rows[0]["Success"].ToString() == "true")
                         {
-                            sReutrn[0] = "0";
+                            sReturn[0] = "0";
                         }
                         else
                         {
-                            sReutrn[0] = "-1";
+                            sReturn[0] = "-1";
                         }
-                        sReutrn[1] = dt1.Rows[0]["Message"].ToString();
+                        sReturn[1] = dt1.Rows[0]["Message"].ToString();
                     }
                 }
                 sr.Close();
             }
             catch (Exception ex)
             {
-                // Every exception becomes sReutrn[0] = "-1" with the exception text in sReutrn[1],
+                // Every exception becomes sReturn[0] = "-1" with the exception text in sReturn[1],
                 // so callers never see a throw from Post.
-                sReutrn[0] = "-1";
-                sReutrn[1] = ex.Message.ToString();
+                sReturn[0] = "-1";
+                sReturn[1] = ex.Message.ToString();
                 Write_Log(account + "(Post)", password, ex.Message.ToString());
             }
             finally
             {
                 HttpWResp?.Close();
             }
-            return sReutrn;
+            return sReturn;
         }
 
         #region Write_Log
@@ -155,7 +155,7 @@ namespace UI.FlowWebService.Web
 
             // The connection is opened inside the scope, so it enlists in this transaction.
             // Without Complete() the insert is rolled back when the scope is disposed.
-            using (TransactionScope SeviceOrderID_TranScope = new TransactionScope())
+            using (TransactionScope myTranScope = new TransactionScope())
             {
 
                 #endregion TransactionScope
@@ -186,7 +186,7 @@ namespace UI.FlowWebService.Web
 
                     #region TransactionScope
 
-                    SeviceOrderID_TranScope.Complete();
+                    myTranScope.Complete();
                     #endregion TransactionScope
                 }
                 catch (Exception ex)
