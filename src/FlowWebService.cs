@@ -34,7 +34,6 @@ namespace UI.FlowWebService.Web
             HttpWebRequest myReq;
             //宣告一個HttpWebResponse響應對象
             HttpWebResponse HttpWResp = null;
-            string strResponse = "";
             string[] sReturn = new string[2];
 
             try
@@ -81,14 +80,12 @@ namespace UI.FlowWebService.Web
                 {
                     for (int i = 0; i <= root.ChildNodes.Count - 1; i++)
                     {
-                        String name = root.ChildNodes[i].Name;
-                        switch (name)
+                        switch (root.ChildNodes[i].Name)
                         {
                             case "Success":
-                                String Success = root.ChildNodes[i].InnerText;
                                 // Only the exact lowercase text "true" counts as success. "True"
                                 // or "1" map to -1.
-                                if (Success == "true")
+                                if (root.ChildNodes[i].InnerText == "true")
                                 {
                                     sReturn[0] = "0";
                                 }
@@ -98,22 +95,20 @@ namespace UI.FlowWebService.Web
                                 }
                                 break;
                             case "Message":
-                                String Message = root.ChildNodes[i].InnerText;
-                                sReturn[1] = Message;
+                                sReturn[1] = root.ChildNodes[i].InnerText;
                                 break;
                         }
                     }
                 }
                 else
                 {
-                    String dt = root.InnerText;
                     // This branch is used when the node has no child elements. Its text must be a
                     // JSON array of objects, for example [{"Success":"true","Message":"ok"}]. Only
                     // the first row is read, and an empty array leaves both slots of sReturn null.
-                    DataTable dt1 = Newtonsoft.Json.JsonConvert.DeserializeObject<DataTable>(dt);
-                    if (dt1.Rows.Count > 0)
+                    DataTable dt = Newtonsoft.Json.JsonConvert.DeserializeObject<DataTable>(root.InnerText);
+                    if (dt.Rows.Count > 0)
                     {
-                        if (dt1.Rows[0]["Success"].ToString() == "true")
+                        if (dt.Rows[0]["Success"].ToString() == "true")
                         {
                             sReturn[0] = "0";
                         }
@@ -121,7 +116,7 @@ namespace UI.FlowWebService.Web
                         {
                             sReturn[0] = "-1";
                         }
-                        sReturn[1] = dt1.Rows[0]["Message"].ToString();
+                        sReturn[1] = dt.Rows[0]["Message"].ToString();
                     }
                 }
                 sr.Close();
@@ -131,8 +126,8 @@ namespace UI.FlowWebService.Web
                 // Every exception becomes sReturn[0] = "-1" with the exception text in sReturn[1],
                 // so callers never see a throw from Post.
                 sReturn[0] = "-1";
-                sReturn[1] = ex.Message.ToString();
-                Write_Log(account + "(Post)", password, ex.Message.ToString());
+                sReturn[1] = ex.Message;
+                Write_Log(account + "(Post)", password, ex.Message);
             }
             finally
             {
@@ -261,12 +256,9 @@ and M.acmNo=@acmNo
 
 ";
 
-            String mySELECT = pSELECT;
-            String myWHERE = pWHERE;
-            String myORDER = pORDER;
             // The SQL expects @acmYear, @acmNo and @acmNo1 to be supplied by the caller. pSELECT,
             // pWHERE and pORDER are passed through to SelectExtension.
-            return MyLibrary.DataBaseExt.SelectExtension(mySQL, mySELECT, myWHERE, myORDER);
+            return MyLibrary.DataBaseExt.SelectExtension(mySQL, pSELECT, pWHERE, pORDER);
 
         }
 
